@@ -1,5 +1,5 @@
 using Cyvatra.Libraries.CSharp.Db.Mongo.Services;
-using Cyvatra.Libraries.CSharp.Db.Mongo.Services.Interfaces;
+using Cyvatra.Libraries.CSharp.Db.Mongo.Services.Abstractions;
 using System.Diagnostics.CodeAnalysis;
 
 // ReSharper disable once CheckNamespace

@@ -1,7 +1,6 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Cyvatra.Libraries.CSharp.Abstractions.Db;
-using Cyvatra.Libraries.CSharp.Db.Mongo.Entities;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Abstractions;
 using MongoDB.Driver.Linq;
 using System;
@@ -9,8 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Cyvatra.Libraries.CSharp.Extensions.Updates;
-using Cyvatra.Libraries.CSharp.Extensions.Utils;
 using Cyvatra.Libraries.CSharp.Updates.Adapters.Results;
 using Cyvatra.Libraries.CSharp.Updates.Partial;
 using Cyvatra.Libraries.CSharp.Updates.Partial.Bindings;
@@ -96,11 +93,12 @@ public class MongoCrudRepository<TEntity>
         return self.LikeQuery().LongCountAsync(predicate);
     }
 
-    Task<bool> IMongoReadRepository<TEntity>.AllAsync(Expression<Func<TEntity, bool>> predicate)
+    async Task<bool> IMongoReadRepository<TEntity>.AllAsync(Expression<Func<TEntity, bool>> predicate)
     {
-        // Fully qualified so that the EF Core AllAsync extension is the one bound on this
-        // queryable.
-        return Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AllAsync(self.LikeQuery(), predicate);
+        // Every entity matches exactly when none fails the predicate, which the Mongo queryable
+        // can answer.
+        var fails = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(predicate.Body), predicate.Parameters);
+        return !await self.AnyAsync(fails);
     }
 
     Task<bool> IMongoReadRepository<TEntity>.AnyAsync(Expression<Func<TEntity, bool>> predicate)

@@ -42,7 +42,7 @@ internal sealed class MongoIndexSynchronizer<TDocument> : IMongoIndexSynchronize
         // batch.
         await SaveUpdatesAsync(updates, keySelector, options);
 
-        if (options.NonUpdatedHandling != NonUpdatedHandlingPolicy.Nothing)
+        if (options.NonUpdatedHandling != NonUpdatedHandlingPolicy.Ignore)
         {
             await RemoveNotUpdatedAsync(updates, keySelector, options);
         }

@@ -17,7 +17,7 @@ public interface IMongoIndexSynchronizer<TDocument>
         MongoIndexSynchronizerOptions options);
     
     /// <summary>
-    /// Single-record overload; with any policy other than Nothing, stored records with a different
+    /// Single-record overload; with any policy other than Ignore, stored records with a different
     /// key are removed or soft-removed.
     /// </summary>
     public Task UpdateAsync<TKey>(
