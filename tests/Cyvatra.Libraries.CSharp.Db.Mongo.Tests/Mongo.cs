@@ -20,6 +20,8 @@ public class Item : BaseMongoDataType
     public int Count { get; set; }
 
     public Part Part { get; set; } = new();
+
+    public double[] Location { get; set; } = [0, 0];
 }
 
 /// <summary>
