@@ -72,9 +72,6 @@ const writeEach = (items, ordered, write) => {
 };
 
 const applyUpdate = (doc, change, arrayFilters) => {
-  if (Array.isArray(change)) {
-    return { doc: new Aggregator(change).run([doc])[0], modified: true };
-  }
   const operators = Object.entries(change);
   if (!operators.length || !operators[0][0].startsWith("$")) {
     return { doc: { _id: doc._id, ...change }, modified: canonical({ _id: doc._id, ...change }) !== canonical(doc) };
@@ -90,8 +87,7 @@ const applyUpdate = (doc, change, arrayFilters) => {
 const seedFrom = (filter) => {
   const seed = {};
   for (const [key, value] of Object.entries(filter ?? {})) {
-    if (key === "$and") Object.assign(seed, ...value.map(seedFrom));
-    else if (!key.startsWith("$") && !(value && typeof value === "object" && Object.keys(value).some((e) => e.startsWith("$")))) {
+    if (!key.startsWith("$") && !(value && typeof value === "object" && Object.keys(value).some((e) => e.startsWith("$")))) {
       seed[key] = value;
     }
   }
