@@ -61,17 +61,20 @@ public class IndexBuilderTests
     }
 
     [Fact]
-    public async Task AnIndexOptionsConflictDropsTheIndexesAndCreatesTheIndexAgain()
+    public async Task AnIndexOptionsConflictReplacesOnlyTheConflictingIndex()
     {
         var raw = _factory.GetCollection<Item>();
         await _builder.CreateIndexAsync(raw, "Count");
+        await _builder.CreateUniqIndexAsync(raw, e => e.Part.Size);
         await _builder.CreateIndexAsync(raw, e => e.Name);
 
         await _builder.CreateUniqIndexAsync(raw, e => e.Name);
+        await _builder.CreateTtlIndexAsync(raw, e => e.Count, TimeSpan.FromHours(1));
 
         var indexes = await IndexesAsync(raw);
-        Assert.Equal(new[] { "_id_", "Name" }.ToHashSet(), indexes.Keys.ToHashSet());
+        Assert.Equal(new[] { "_id_", "Part.Size", "Name", "TTL" }.ToHashSet(), indexes.Keys.ToHashSet());
         Assert.True(indexes["Name"]["unique"].AsBoolean);
+        Assert.True(indexes["Part.Size"]["unique"].AsBoolean);
     }
 
     [Fact]

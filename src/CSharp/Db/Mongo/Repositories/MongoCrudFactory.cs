@@ -83,8 +83,9 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
         #region Statics auxiliaries
         /// <summary>
         /// Lists the existing names before creating, so a collection that already exists is left
-        /// alone. The check and the create are separate steps, so two concurrent callers can both
-        /// attempt the create.
+        /// alone. The check and the create are separate steps, so when two concurrent callers both
+        /// attempt the create, the server's NamespaceExists answer (code 48) to the later one is
+        /// taken as done.
         /// </summary>
         private static async Task InitializeIfNotExist<TEntity>(string collectionName, IMongoCrudRepository<TEntity> repository) where TEntity : class, IDataType<ObjectId>
         {
@@ -97,7 +98,13 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
 
             if (!oldNames.Contains(collectionName))
             {
-                await database.CreateCollectionAsync(collectionName);
+                try
+                {
+                    await database.CreateCollectionAsync(collectionName);
+                }
+                catch (MongoCommandException exception) when (exception.Code == 48)
+                {
+                }
             }
         }
 

@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Abstractions;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Tools;
 using Cyvatra.Libraries.CSharp.Extensions;
+using MongoDB.Bson;
 using MongoDB.Driver;
 
 namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories;
@@ -207,11 +208,16 @@ internal sealed class MongoIndexBuilder : IMongoIndexBuilder
             // Обработка ошибки 85 (IndexOptionsConflict).
             if (85 == exception.Code)
             {
-                // Code 85 is the server's IndexOptionsConflict: an index on the same keys already
-                // exists with different options. Every index on the collection is dropped, not
-                // only the conflicting one, so the other indexes stay missing until their own
-                // create calls run again.
-                await raw.Indexes.DropAllAsync();
+                // Code 85 is the server's IndexOptionsConflict: an index on the same keys, or under
+                // the same name, already exists with different options. Only that index is dropped.
+                BsonDocument rendered = keys.Render(new RenderArgs<TDocument>(raw.DocumentSerializer, raw.Settings.SerializerRegistry));
+                foreach (BsonDocument existing in await (await raw.Indexes.ListAsync()).ToListAsync())
+                {
+                    if (existing["name"] == options.Name || existing["key"] == rendered)
+                    {
+                        await raw.Indexes.DropOneAsync(existing["name"].AsString);
+                    }
+                }
             }
 
             // The retry also runs for every other command error, not only code 85. If it fails

@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Abstractions;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Tools;
+using MongoDB.Bson;
 using MongoDB.Driver;
 
 namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
@@ -155,11 +156,18 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
             }
             catch (MongoCommandException e)
             {
-                // Code 85 is the server's index-options conflict; on it every index on the
-                // collection is dropped before the single retry.
+                // Code 85 is the server's index-options conflict; on it the index on the same keys,
+                // or under the same name, is dropped before the single retry.
                 if (85 == e.Code)
                 {
-                    await raw.Indexes.DropAllAsync();
+                    var rendered = keys.Render(new RenderArgs<TDocument>(raw.DocumentSerializer, raw.Settings.SerializerRegistry));
+                    foreach (var existing in await (await raw.Indexes.ListAsync()).ToListAsync())
+                    {
+                        if (existing["name"] == options.Name || existing["key"] == rendered)
+                        {
+                            await raw.Indexes.DropOneAsync(existing["name"].AsString);
+                        }
+                    }
                 }
 
                 // The retry runs for any command error, not only code 85, and a second failure

@@ -8,8 +8,8 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Abstractions
 {
     /// <summary>
     /// Builds indexes on a collection, one index per call. Each method derives the index name
-    /// itself and then creates the index. On an index-options conflict, all indexes on the
-    /// collection are dropped and the index is created again. Parameters are optional, and when
+    /// itself and then creates the index. On an index-options conflict, the conflicting index is
+    /// dropped and the index is created again. Parameters are optional, and when
     /// null the driver's commit and timeout defaults apply.
     /// </summary>
     public interface IMongoIndexBuiler
