@@ -78,6 +78,16 @@ public class HealthCheckTests
         });
     }
 
+    [Fact]
+    public async Task AConnectionStringWithoutADatabaseIsCheckedToo()
+    {
+        var connectionString = new MongoUrlBuilder(ConnectionString(live: true, dead: false)) { DatabaseName = null }.ToString();
+
+        var entry = await CheckAsync(b => b.AddCyvatraMongoHealthCheck(connectionString));
+
+        Assert.Equal(HealthStatus.Healthy, entry.Status);
+    }
+
     [Theory]
     [InlineData(CyvatraHealthCheckPolicy.Normal, HealthStatus.Degraded, HealthStatus.Unhealthy)]
     [InlineData(CyvatraHealthCheckPolicy.Running, HealthStatus.Healthy, HealthStatus.Unhealthy)]

@@ -75,7 +75,8 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
 
         /// <summary>
         /// All servers are pinged concurrently, so the total time is about that of the slowest
-        /// server. With no servers configured, an empty array reaches the policy.
+        /// server. With no servers configured, an empty array reaches the policy. A connection
+        /// string that names no database is pinged on "admin".
         /// </summary>
         private async Task<IReadOnlyCollection<MongoCheckResult>> CheckAsync(MongoConnectionSettings settings, CancellationToken cancellationToken)
         {
@@ -83,7 +84,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
 
             foreach (var address in settings.ClientSettings.Servers)
             {
-                var task = CheckAsync(address, settings.ClientSettings, settings.Database, cancellationToken);
+                var task = CheckAsync(address, settings.ClientSettings, settings.Database ?? "admin", cancellationToken);
                 tasks.Add(task);
             }
 
@@ -99,8 +100,8 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
         /// </summary>
         private async Task<MongoCheckResult> CheckAsync(MongoServerAddress address, MongoClientSettings settings, string databaseName, CancellationToken cancellationToken)
         {
-            // Parse runs outside the try block, so a host that is neither a DNS name nor IPv4 (for
-            // example IPv6) throws and faults the whole check.
+            // Parse runs outside the try block, so a host that is neither a DNS name nor an IP
+            // address throws and faults the whole check.
             var endpoint = Parse(address);
 
             try
@@ -169,15 +170,17 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
         private static MongoClient CreateClient(MongoServerAddress address, MongoClientSettings settings)
         {
             // The shared settings are cloned so that setting Server does not change the caller's
-            // instance.
+            // instance. The direct connection keeps the driver from discovering a replica set and
+            // pinging its primary instead of this server.
             settings = settings.Clone();
             settings.Server = address;
+            settings.DirectConnection = true;
 
             return new MongoClient(settings);
         }
 
         /// <summary>
-        /// Only DNS names and IPv4 literals are supported; anything else throws
+        /// Only DNS names and IPv4 or IPv6 literals are supported; anything else throws
         /// NotImplementedException.
         /// </summary>
         private static EndPoint Parse(MongoServerAddress address)
@@ -188,6 +191,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
             {
                 case UriHostNameType.Dns: return new DnsEndPoint(address.Host, address.Port);
                 case UriHostNameType.IPv4: return IPEndPoint.Parse($"{address.Host}:{address.Port}");
+                case UriHostNameType.IPv6: return new IPEndPoint(IPAddress.Parse(address.Host), address.Port);
 
                 default: throw new NotImplementedException($"Unsupported value of host type: \"{hostType}\".");
             }
