@@ -54,7 +54,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
             // The name is always "TTL", so a second TTL index on another field uses the same name.
             var options = new CreateIndexOptions<TDocument>
             {
-                Name = "TTL",
+                Name = nameof(RepositoryIndexes.TTL),
                 ExpireAfter = expireAfter
             };
 
@@ -87,7 +87,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
             // field.
             var options = new CreateIndexOptions<TDocument>
             {
-                Name = "Search",
+                Name = nameof(RepositoryIndexes.Search),
                 DefaultLanguage = "russian"
             };
 
@@ -114,8 +114,8 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
         {
             // The lambda prints as "x => x.Field", so the text after the first dot becomes the
             // name: "x => x.Geo.Point" gives "Geo.Point".
-            string log = definition.Expression.ToString();
-            return log.Substring(log.IndexOf('.') + 1);
+            string expression = definition.Expression.ToString();
+            return expression.Substring(expression.IndexOf('.') + 1);
         }
 
 
