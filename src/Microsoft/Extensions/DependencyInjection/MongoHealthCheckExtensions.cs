@@ -123,7 +123,6 @@ public static class MongoHealthCheckExtensions
         // GetRequiredService throws if the factory is missing, which cannot happen after the
         // registration made when the check was added.
         var healthCheckFactory = services.GetRequiredService<IMongoHealthCheckFactory>();
-        var healthCheck = healthCheckFactory.Get(parameters);
-        return healthCheck;
+        return healthCheckFactory.Get(parameters);
     }
 }

@@ -45,9 +45,7 @@ public class ObjectIdBinder : IModelBinder
         context.ModelState.SetModelValue(modelName, providedValue);
 
         // Only the first value is used when the key appears several times in the request.
-        var idAsString = providedValue.FirstValue;
-
-        return idAsString;
+        return providedValue.FirstValue;
     }
 
     private string GetModelNameFrom(ModelBindingContext context) => context.ModelName;

@@ -74,8 +74,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
 
         IMongoDatabase IMongoCrudFactory.GetDatabase()
         {
-            var database = settings.BuildClient().GetDatabase(settings.Database);
-            return database;
+            return settings.BuildClient().GetDatabase(settings.Database);
         }
 
         #endregion

@@ -175,12 +175,10 @@ internal sealed class MongoIndexBuilder : IMongoIndexBuilder
             return null;
         }
 
-        CreateOneIndexOptions options = new() {
+        return new CreateOneIndexOptions {
             CommitQuorum = CreateIndexCommitQuorum.Create(parameters.CommitQuorum),
             MaxTime = parameters.MaxTime
         };
-
-        return options;
     }
 
     private static async Task CreateIndexesAsync<TDocument>(

@@ -128,13 +128,11 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Repositories
                 return null;
             }
 
-            CreateOneIndexOptions options = new CreateOneIndexOptions
+            return new CreateOneIndexOptions
             {
                 CommitQuorum = CreateIndexCommitQuorum.Create(parameters.CommitQuorum),
                 MaxTime = parameters.MaxTime,
             };
-
-            return options;
         }
 
         private static async Task CreateIndexesAsync<TDocument>(

@@ -88,10 +88,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
                 tasks.Add(task);
             }
 
-            return (await Task
-                .WhenAll(tasks))
-                .Select(static e => e)
-                .ToArray();
+            return await Task.WhenAll(tasks);
         }
 
         /// <summary>
@@ -131,17 +128,13 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
                 // The client is bound to a single address, so its cluster description is expected
                 // to hold exactly that server.
                 var description = cluster.Description.Servers.First();
-                var model = new MongoCheckResult(description);
-
-                return model;
+                return new MongoCheckResult(description);
             }
             catch (Exception exception)
             {
                 _e("Problem with connection to {Endpoint}. {Exception}", endpoint, exception);
 
-                var models = new MongoCheckResult(endpoint, exception);
-
-                return models;
+                return new MongoCheckResult(endpoint, exception);
             }
         }
 

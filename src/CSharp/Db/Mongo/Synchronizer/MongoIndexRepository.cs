@@ -63,13 +63,10 @@ sealed class MongoIndexRepository<TDocument> : IMongoIndexRepository<TDocument> 
             new ProjectionDefinitionBuilder<TDocument>()
             .Expression(keySelector);
 
-        var keyValues =
-            await _repository.RawCollection
+        return await _repository.RawCollection
             .Find(filter)
             .Project(projection)
             .ToListAsync();
-
-        return keyValues;
     }
 
     /// <inheritdoc/>
@@ -88,9 +85,7 @@ sealed class MongoIndexRepository<TDocument> : IMongoIndexRepository<TDocument> 
 
         // Upsert inserts the document when no match exists for the key. Only the first match is
         // updated when the key is not unique.
-        var updateModel = new UpdateOneModel<TDocument>(filter, updateDefinitions) { IsUpsert = true };
-
-        return updateModel;
+        return new UpdateOneModel<TDocument>(filter, updateDefinitions) { IsUpsert = true };
     }
 
     /// <inheritdoc/>
@@ -110,8 +105,7 @@ sealed class MongoIndexRepository<TDocument> : IMongoIndexRepository<TDocument> 
             .Set(e => e.DeletedAt, DateTimeOffset.UtcNow);
 
         // No upsert here, so a soft removal of a key that is not stored changes nothing.
-        var updateModel = new UpdateOneModel<TDocument>(filter, update); 
-        return updateModel;
+        return new UpdateOneModel<TDocument>(filter, update);
     }
 
     /// <inheritdoc/>
@@ -124,10 +118,8 @@ sealed class MongoIndexRepository<TDocument> : IMongoIndexRepository<TDocument> 
             // stay applied.
             var bulkWriteOptions = new BulkWriteOptions { IsOrdered = true };
 
-            var result = await _repository.RawCollection
+            return await _repository.RawCollection
                 .BulkWriteAsync(operations, bulkWriteOptions);
-
-            return result;
         }
         catch (Exception err)
         {
