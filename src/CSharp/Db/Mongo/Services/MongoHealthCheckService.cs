@@ -30,9 +30,9 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
 
         #region Readonly
 
-        private readonly Logger _e;
-        private readonly Logger _w;
-        private readonly Logger _t;
+        private readonly Logger _error;
+        private readonly Logger _warning;
+        private readonly Logger _trace;
 
         #endregion
 
@@ -40,9 +40,9 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
 
         public MongoHealthCheckService(ILogger<MongoHealthCheckService> logger)
         {
-            _e = logger.ErrorDelegate();
-            _w = logger.WarningDelegate();
-            _t = logger.TraceDelegate();
+            _error = logger.ErrorDelegate();
+            _warning = logger.WarningDelegate();
+            _trace = logger.TraceDelegate();
         }
 
         #endregion
@@ -55,15 +55,15 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
         /// </summary>
         async Task<CyvatraHealthCheckResult> IMongoHealthCheckService.CheckAsync(MongoConnectionSettings settings, CyvatraHealthCheckPolicy policy, CancellationToken cancellationToken)
         {
-            _t("Checking mongo's servers health state.");
+            _trace("Checking mongo's servers health state.");
             var models = await CheckAsync(settings, cancellationToken);
 
-            _t("Prepare result of mongo's servers health state.");
+            _trace("Prepare result of mongo's servers health state.");
             var result = policy.Process(models, Description);
 
             if (result.Status == HealthStatus.Unhealthy)
             {
-                _w("Problem with connection to Mongo: {Error}", result.Exception);
+                _warning("Problem with connection to Mongo: {Error}", result.Exception);
             }
 
             return result;
@@ -103,24 +103,24 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
 
             try
             {
-                _t("Creating client for specific mongo server, endpoint: {Endpoint}.", endpoint);
+                _trace("Creating client for specific mongo server, endpoint: {Endpoint}.", endpoint);
 
                 // Each check builds and disposes its own client bound to one address, so the ping
                 // cannot be routed to a different server.
                 using var client = CreateClient(address, settings);
 
-                _t("Getting database by name from specific mongo server, endpoint: {Endpoint}.", endpoint);
+                _trace("Getting database by name from specific mongo server, endpoint: {Endpoint}.", endpoint);
 
                 var database = client.GetDatabase(databaseName);
 
-                _t("Executing ping command on \"{Database}\" to specific mongo server, endpoint: {Endpoint}.", databaseName, endpoint);
+                _trace("Executing ping command on \"{Database}\" to specific mongo server, endpoint: {Endpoint}.", databaseName, endpoint);
 
                 const string pingCommand = "ping";
 
                 var command = new BsonDocument(pingCommand, 1);
                 var response = await database.RunCommandAsync<BsonDocument>(command, cancellationToken: cancellationToken);
 
-                _t("Processing response of ping to \"{Database}\" to specific mongo server, endpoint: {Endpoint}.", databaseName, endpoint);
+                _trace("Processing response of ping to \"{Database}\" to specific mongo server, endpoint: {Endpoint}.", databaseName, endpoint);
 
                 ParsePingResponse(response);
 
@@ -132,7 +132,7 @@ namespace Cyvatra.Libraries.CSharp.Db.Mongo.Services
             }
             catch (Exception exception)
             {
-                _e("Problem with connection to {Endpoint}. {Exception}", endpoint, exception);
+                _error("Problem with connection to {Endpoint}. {Exception}", endpoint, exception);
 
                 return new MongoCheckResult(endpoint, exception);
             }
