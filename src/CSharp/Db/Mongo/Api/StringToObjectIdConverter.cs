@@ -35,9 +35,7 @@ public class StringToObjectIdConverter : JsonConverterBase<ObjectId>
                 return null;
             else
             {
-                var hasId = ObjectId.TryParse(idAsString, out var id);
-
-                if (hasId)
+                if (ObjectId.TryParse(idAsString, out var id))
                     return id;
             }
         }
